@@ -32,7 +32,7 @@ namespace PastelCompanies
 
         const string RegParm1 = "<REG_PARM_1>";
         const string RegParm2 = "<REG_PARM_2>";
-        const string servurl = "https://connectedservices.vendor.example/serv/jservices.svc";
+        static readonly string servurl = System.Configuration.ConfigurationManager.AppSettings["servurl"] ?? "https://connectedservices.vendor.example/serv/jservices.svc";
 
         string AddOnModules = string.Empty;
         string V12BaseNumber = string.Empty;
