@@ -1068,8 +1068,9 @@ namespace PastelCompanies
                         V14Pastel.WriteCompanyFile(RegParm1, RegParm2, DataPath, v14comp.CompanyID,
                             v14comp.Description, v14comp.UNCPath, v14comp.ServerName, PastelModle, false, Environment.MachineName.ToUpper());
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        this.LogError(ex.ToString());
                     }
                 }
 
@@ -1258,7 +1259,7 @@ namespace PastelCompanies
                     
                     try
                     {
-                        wc.OpenRead("http://www.vendor.example/index.asp");
+                        wc.OpenRead("http://www.vendor.example/index.asp").Close();
                         return "Yes";
                     }
                     catch (WebException ex)
@@ -1301,7 +1302,7 @@ namespace PastelCompanies
             wc.UseDefaultCredentials = true;
             try
             {
-                wc.OpenRead("http://www.vendor.example/index.asp");
+                wc.OpenRead("http://www.vendor.example/index.asp").Close();
                 return "NoProxyAuthenticationRequired";
             }
             catch (WebException wEx)
