@@ -239,8 +239,8 @@ namespace PastelCompanies
             {
                 // A missing registration.dat is thrown on purpose so the catch falls through to
                 // the web service; any failure inside the file lookup takes the same web path.
-                string RegFTest = Path.Combine(V14RegDir, "registration.dat");
-                if (File.Exists(RegFTest))
+                string strRegFile = Path.Combine(V14RegDir, "registration.dat");
+                if (File.Exists(strRegFile))
                     return GetV14BaseNumberFile(V14RegDir, PastelStyle, XmlFile);
                 else
                     throw new Exception("Registration.dat not found.");
@@ -299,19 +299,19 @@ namespace PastelCompanies
                     else
                     {
                         XDocument xmlDoc = XDocument.Load(XmlFile);
-                        XElement atomElement = xmlDoc.Element("PastelV12").Element("RegInfo");
-                        if (atomElement.Element("V14BaseNumber") == null)
+                        XElement regInfoElement = xmlDoc.Element("PastelV12").Element("RegInfo");
+                        if (regInfoElement.Element("V14BaseNumber") == null)
                         {
-                            atomElement.Add(new XElement("V14BaseNumber", V14BaseNumber));
+                            regInfoElement.Add(new XElement("V14BaseNumber", V14BaseNumber));
                         }
                         else
                         {
-                            atomElement.Element("V14BaseNumber").Value = V14BaseNumber;
+                            regInfoElement.Element("V14BaseNumber").Value = V14BaseNumber;
                         }
 
                         // BaseNumber is overwritten with the caller's value, so later
                         // GetRegValuesFromXML reads return this number as V12BaseNumber.
-                        atomElement.Element("BaseNumber").Value = thisV12BaseNumber;
+                        regInfoElement.Element("BaseNumber").Value = thisV12BaseNumber;
                         xmlDoc.Save(XmlFile);
                     }
                     return string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}", thisV12BaseNumber, RegisteredName, RegPinCode, string.Empty, ServerName, ServerID, RegCustomerCode, PasVersion, V14BaseNumber, strErr);
@@ -364,17 +364,17 @@ namespace PastelCompanies
                     else
                     {
                         XDocument xmlDoc = XDocument.Load(XmlFile);
-                        XElement atomElement = xmlDoc.Element("PastelV12").Element("RegInfo");
-                        if (atomElement.Element("V14BaseNumber") == null)
+                        XElement regInfoElement = xmlDoc.Element("PastelV12").Element("RegInfo");
+                        if (regInfoElement.Element("V14BaseNumber") == null)
                         {
-                            atomElement.Add(new XElement("V14BaseNumber", V14BaseNumber));
+                            regInfoElement.Add(new XElement("V14BaseNumber", V14BaseNumber));
                         }
                         else
                         {
-                            atomElement.Element("V14BaseNumber").Value = V14BaseNumber;
+                            regInfoElement.Element("V14BaseNumber").Value = V14BaseNumber;
                         }
 
-                        atomElement.Element("BaseNumber").Value = V12BaseNumber;
+                        regInfoElement.Element("BaseNumber").Value = V12BaseNumber;
                         xmlDoc.Save(XmlFile);
                     }
                     return string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}", V12BaseNumber, RegisteredName, RegPinCode, string.Empty, ServerName, ServerID, RegCustomerCode, PasVersion, V14BaseNumber, strErr);
@@ -424,25 +424,25 @@ namespace PastelCompanies
                     // at least eight parts when all preceding fields are present; the returned
                     // string keeps the same pipe layout the callers parse.
                     regInfo = string.Format("{0}|{1}|",V12BaseNumber,regInfo);
-                    string[] strTmp = regInfo.Split('|');
+                    string[] regFields = regInfo.Split('|');
                     // After prepending V12BaseNumber and a separator, index 7 is the seventh field
                     // of the helper's reply; a reply with fewer than seven separators throws
                     // IndexOutOfRange, which the catch turns into "Registration file empty".
-                    V14BaseNumber = strTmp[7];
+                    V14BaseNumber = regFields[7];
                     if (V14BaseNumber.Length == 0)
                     {
                         throw new Exception("V14 Base Serial Number not found.");
                     }
 
                     XDocument xmlDoc = XDocument.Load(XmlFile);
-                    XElement atomElement = xmlDoc.Element("PastelV12").Element("RegInfo");
-                    if (atomElement.Element("V14BaseNumber") == null)
+                    XElement regInfoElement = xmlDoc.Element("PastelV12").Element("RegInfo");
+                    if (regInfoElement.Element("V14BaseNumber") == null)
                     {
-                        atomElement.Add(new XElement("V14BaseNumber", V14BaseNumber));
+                        regInfoElement.Add(new XElement("V14BaseNumber", V14BaseNumber));
                     }
                     else
                     {
-                        atomElement.Element("V14BaseNumber").Value = V14BaseNumber;
+                        regInfoElement.Element("V14BaseNumber").Value = V14BaseNumber;
                     }
                     xmlDoc.Save(XmlFile);
 
@@ -1090,32 +1090,32 @@ namespace PastelCompanies
             try
             {
                 XDocument xmlDoc = XDocument.Load(XmlFile);
-                XElement atomElement = xmlDoc.Element("PastelV12").Element("RegInfo");
-                V12BaseNumber = atomElement.Element("BaseNumber").Value;
-                RegisteredName = atomElement.Element("RegisteredName").Value;
+                XElement regInfoElement = xmlDoc.Element("PastelV12").Element("RegInfo");
+                V12BaseNumber = regInfoElement.Element("BaseNumber").Value;
+                RegisteredName = regInfoElement.Element("RegisteredName").Value;
 
-                RegCustomerCode = atomElement.Element("CustomerNumber").Value;
+                RegCustomerCode = regInfoElement.Element("CustomerNumber").Value;
                 // The element names must match the XML exactly as written, including "CounrtyCode"
                 // and "AutoCode".
-                CountryCode = atomElement.Element("CounrtyCode").Value;
-                RegPinCode = atomElement.Element("PinCode").Value;
-                V12AuthCode = atomElement.Element("AutoCode").Value;
-                ServerName = atomElement.Element("ServerName").Value;
-                ServerID = atomElement.Element("ServerID").Value;
+                CountryCode = regInfoElement.Element("CounrtyCode").Value;
+                RegPinCode = regInfoElement.Element("PinCode").Value;
+                V12AuthCode = regInfoElement.Element("AutoCode").Value;
+                ServerName = regInfoElement.Element("ServerName").Value;
+                ServerID = regInfoElement.Element("ServerID").Value;
                 // Parsing follows the current culture; a missing element or unparsable value
                 // aborts loading and leaves later fields at their earlier values.
-                ExpireDate = Convert.ToDateTime(atomElement.Element("ExpiryDate").Value);
-                DatabaseVersion = Convert.ToInt16(atomElement.Element("DBVersion").Value);
-                NoCompaniesCode = Convert.ToInt16(atomElement.Element("NoCompanies").Value);
-                NoUsersCode = Convert.ToInt16(atomElement.Element("NumberUsers").Value);
-                NumPOSUsers = Convert.ToInt16(atomElement.Element("NoPOSUsers").Value);
-                Modules = atomElement.Element("Modules").Value;
-                AddOnModules = atomElement.Element("AddOnModules").Value;
-                PasVersion = atomElement.Element("PasVersion").Value;
-                if (atomElement.Element("V14BaseNumber") != null)
-                    V14BaseNumber = atomElement.Element("V14BaseNumber").Value;
-                if (atomElement.Element("PasV14AppPath") != null)
-                    V14RegPath = atomElement.Element("PasV14AppPath").Value;
+                ExpireDate = Convert.ToDateTime(regInfoElement.Element("ExpiryDate").Value);
+                DatabaseVersion = Convert.ToInt16(regInfoElement.Element("DBVersion").Value);
+                NoCompaniesCode = Convert.ToInt16(regInfoElement.Element("NoCompanies").Value);
+                NoUsersCode = Convert.ToInt16(regInfoElement.Element("NumberUsers").Value);
+                NumPOSUsers = Convert.ToInt16(regInfoElement.Element("NoPOSUsers").Value);
+                Modules = regInfoElement.Element("Modules").Value;
+                AddOnModules = regInfoElement.Element("AddOnModules").Value;
+                PasVersion = regInfoElement.Element("PasVersion").Value;
+                if (regInfoElement.Element("V14BaseNumber") != null)
+                    V14BaseNumber = regInfoElement.Element("V14BaseNumber").Value;
+                if (regInfoElement.Element("PasV14AppPath") != null)
+                    V14RegPath = regInfoElement.Element("PasV14AppPath").Value;
 
                 XElement Elem = xmlDoc.Element("PastelV12").Element("ProxyServer");
                 if (Elem != null)
@@ -1276,10 +1276,10 @@ namespace PastelCompanies
                 }
                 else
                 {
-                    string strTmp = CheckAuthRequired();
-                    if (strTmp.Equals("NoProxyAuthenticationRequired")) return "Yes";
-                    if (strTmp.Equals("ProxyNameResolutionFailure")) return "No";
-                    if (strTmp.Equals("ProxyAuthenticationRequired")) return "AuthRequired";
+                    string authStatus = CheckAuthRequired();
+                    if (authStatus.Equals("NoProxyAuthenticationRequired")) return "Yes";
+                    if (authStatus.Equals("ProxyNameResolutionFailure")) return "No";
+                    if (authStatus.Equals("ProxyAuthenticationRequired")) return "AuthRequired";
 
                     return "No";
                 }
