@@ -130,7 +130,7 @@ namespace PastelCompanies
         /// </summary>
         public string MakeV11RegXML(string PastelV11Path, string PastelV14RegPath, string PastelStyle, string XmlFile, string PastelV14AppPath, string ProxyUser, string ProxyPassword)
         {
-            string strErr = string.Empty, retXml;
+            string strErr = string.Empty;
             try
             {
 
@@ -139,16 +139,14 @@ namespace PastelCompanies
                 if (XmlFilePath.Equals(XmlFile) && File.Exists(XmlFile))
                 {
                     GetRegValuesFromXML(XmlFile);
-                    retXml = string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}", V12BaseNumber, RegisteredName, RegPinCode, string.Empty, ServerName, ServerID, RegCustomerCode, PasVersion, V14BaseNumber, strErr);
-                    return retXml;
+                    return string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}", V12BaseNumber, RegisteredName, RegPinCode, string.Empty, ServerName, ServerID, RegCustomerCode, PasVersion, V14BaseNumber, strErr);
                 }
                 return XmlFilePath;
             }
             catch (Exception Ex)
             {
                 LogError(Ex.ToString());
-                retXml = string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, Ex.Message);
-                return retXml;
+                return string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, Ex.Message);
             }
         }
 
@@ -556,7 +554,6 @@ namespace PastelCompanies
                         // its window; if the title is not found it only logs.
                         bringToFront("Pastel Data Conversion");
                         exeProcess.WaitForExit();
-                        int exeExitCode = exeProcess.ExitCode;
                     }
                 }
             }
@@ -665,16 +662,12 @@ namespace PastelCompanies
         /// </summary>
         public int GetWindowHandle(string className, string windowName)
         {
-            int retVal = 0;
-
             // FindWindow treats null as "match any", so empty strings are turned into null to
             // search by the other argument only.
             className = className == string.Empty ? null : className;
             windowName = windowName == string.Empty ? null : windowName;
 
-            retVal = FindWindow(className, windowName);
-
-            return retVal;
+            return FindWindow(className, windowName);
         }
 
         private void LogError(string sEvent)
